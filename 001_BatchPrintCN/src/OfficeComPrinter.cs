@@ -78,7 +78,7 @@ public static class OfficeComPrinter
                 PageIndexes = null,
                 DisplayName = job.Name,
             };
-            var br = new BatchPrinter(printer, opt, log);
+            var br = new BatchPrinter(printer!, opt!, log, null!);
             var r = br.Run(new List<PrintJob> { synth });
             // The job counts as successful if the single synthetic job printed.
             return (r.Ok >= 1, pagesHint);

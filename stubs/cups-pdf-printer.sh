@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Printer stand-in: CUPS with the cups-pdf virtual printer, queue "PDF" (the default printer).
+# Printed pages arrive as PDF files in $OUT (cups-pdf's Out setting). Idempotent; run as root.
+set -e
+OUT=${CUPS_PDF_OUT:-/var/spool/cups-pdf/BatchPrintCN}
+need=()
+for p in cups printer-driver-cups-pdf libgdiplus; do
+  dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
+fi
+mkdir -p "$OUT" && chmod 1777 "$OUT"
+conf=/etc/cups/cups-pdf.conf
+if ! grep -qx "Out $OUT" "$conf"; then
+  sed -i '/^Out /d' "$conf" && echo "Out $OUT" >> "$conf"
+fi
+lpstat -r 2>/dev/null | grep -q "is running" || { cupsd; sleep 1; }
+for i in $(seq 20); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.5; done
+if ! lpstat -v PDF >/dev/null 2>&1; then
+  ppd=$(lpinfo -m | awk '/CUPS-PDF/ {print $1; exit}')
+  lpadmin -p PDF -E -v cups-pdf:/ -m "$ppd"
+fi
+cupsenable PDF && cupsaccept PDF && lpadmin -d PDF
+echo "cups-pdf 队列 PDF 已就绪，输出目录：$OUT"
