@@ -13,8 +13,9 @@ if [ ${#need[@]} -gt 0 ]; then
 fi
 mkdir -p "$OUT" && chmod 1777 "$OUT"
 conf=/etc/cups/cups-pdf.conf
-if ! grep -qx "Out $OUT" "$conf"; then
-  sed -i '/^Out /d' "$conf" && echo "Out $OUT" >> "$conf"
+# Label 1 puts the job number before each file name, so files of the same title stay apart.
+if ! grep -qx "Out $OUT" "$conf" || ! grep -qx "Label 1" "$conf"; then
+  sed -i '/^Out /d; /^Label /d' "$conf" && printf 'Out %s\nLabel 1\n' "$OUT" >> "$conf"
 fi
 lpstat -r 2>/dev/null | grep -q "is running" || { cupsd; sleep 1; }
 for i in $(seq 20); do lpstat -r 2>/dev/null | grep -q "is running" && break; sleep 0.5; done
