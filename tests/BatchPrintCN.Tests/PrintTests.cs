@@ -1,0 +1,86 @@
+namespace BatchPrintCN.Tests;
+
+/// <summary>Printing through BatchPrinter to the PDF queue (cups-pdf), reading back what arrives.</summary>
+public class PrintTests
+{
+    private static int PrintedPages(PrintOptions opt, PrintJob job)
+    {
+        var (r, printed, log) = Docs.Print(opt, job);
+        Assert.True(r.Ok == 1, string.Join("\n", log));
+        return Docs.Pages(Assert.Single(printed));
+    }
+
+    [Fact]
+    public void RangeSelectsPages()
+    {
+        var job = Docs.Job(Docs.Pdf("three.pdf", 3));
+        job.RangeText = "1,3";
+        Assert.Equal(2, PrintedPages(new PrintOptions(), job));
+    }
+
+    [Fact]
+    public void BookletOfEightPagesGivesFourSheets()
+        => Assert.Equal(4, PrintedPages(new PrintOptions { Booklet = true }, Docs.Job(Docs.Pdf("eight.pdf", 8))));
+
+    [Fact]
+    public void FourPagesPerSheetOnFivePagesGivesTwoSheets()
+        => Assert.Equal(2, PrintedPages(new PrintOptions { PagesPerSheet = 4 }, Docs.Job(Docs.Pdf("five.pdf", 5))));
+
+    [Fact]
+    public void ImagePrintsOnePage()
+        => Assert.Equal(1, PrintedPages(new PrintOptions(), Docs.Job(Docs.Image("blue.png"))));
+
+    [Fact]
+    public void DocxPrintsThroughWorkerAndKeepsConvertedPdf()
+    {
+        string keep = Path.Combine(Docs.Dir, "keep");
+        var opt = new PrintOptions { KeepConvertedPdf = true, ConvertOutputDirectory = keep };
+        Assert.Equal(1, PrintedPages(opt, Docs.Job(Docs.Docx("letter.docx", Docs.P("你好 Hello")))));
+        Assert.True(File.Exists(Path.Combine(keep, "letter.minipdf.pdf")));
+    }
+
+    [Fact]
+    public void EncryptedPdfAsksForPasswordAndEmptyAnswerCancelsOnlyThatFile()
+    {
+        var answers = new Queue<string>(new[] { "secret", "" });
+        var (r, printed, log) = Docs.Print(new PrintOptions(), "PDF", "com", _ => answers.Dequeue(),
+            Docs.Job(Docs.Encrypted("locked.pdf", "secret")), Docs.Job(Docs.Encrypted("locked2.pdf", "secret")), Docs.Job(Docs.Pdf("after.pdf", 1)));
+        Assert.Equal((2, 1), (r.Ok, r.Fail));
+        Assert.Contains(log, l => l.Contains("已取消打印加密 PDF：locked2.pdf"));
+        Assert.Equal(new[] { 2, 1 }, printed.Select(Docs.Pages));
+    }
+
+    [Fact]
+    public void PerFileOverrideAppliesToItsJobOnly()
+    {
+        var first = Docs.Job(Docs.Pdf("four.pdf", 4));
+        first.Override = new PerFileOverride { PagesPerSheet = 2 };
+        var (r, printed, _) = Docs.Print(new PrintOptions(), first, Docs.Job(Docs.Pdf("four-plain.pdf", 4)));
+        Assert.Equal(2, r.Ok);
+        Assert.Equal(new[] { 2, 4 }, printed.Select(Docs.Pages));
+    }
+
+    [Fact]
+    public void UnknownPrinterFailsThatFile()
+    {
+        var (r, _, log) = Docs.Print(new PrintOptions(), "NoSuchPrinter", "com", null, Docs.Job(Docs.Pdf("one.pdf", 1)));
+        Assert.Equal(1, r.Fail);
+        Assert.Contains(log, l => l.Contains("找不到打印机：NoSuchPrinter"));
+    }
+
+    [Fact]
+    public void CancelAllJobsEmptiesAStoppedQueue()
+    {
+        Docs.Run("cupsdisable", "PDF");
+        try
+        {
+            string pdf = Docs.Pdf("queued.pdf", 1);
+            Docs.Run("lp", "-d", "PDF", pdf);
+            Docs.Run("lp", "-d", "PDF", pdf);
+            Assert.Equal(2, PrinterQueue.CancelAllJobs("PDF"));
+            Assert.Equal("", Docs.Run("lpstat", "-o", "PDF").Output.Trim());
+            Assert.Equal(0, PrinterQueue.CancelAllJobs("NoSuchQueue"));
+        }
+        finally { Docs.Run("cupsenable", "PDF"); }
+    }
+}
