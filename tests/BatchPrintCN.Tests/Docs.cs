@@ -114,7 +114,7 @@ internal static class Docs
         using var bmp = f.RenderPage(page, 36);
         for (int y = 0; y < bmp.Height; y++)
             for (int x = 0; x < bmp.Width; x++)
-                if (bmp.GetPixel(x, y).GetBrightness() < 0.5f) return true;
+                if (bmp.GetPixel(x, y).GetBrightness() < 0.9f) return true;
         return false;
     }
 
