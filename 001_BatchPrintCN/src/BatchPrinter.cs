@@ -335,6 +335,7 @@ public class BatchPrinter
             // and PrintPage alone moves it forward.
             int pos = 0;
             bool[] pageLandscapes = sequence.Select(i => UseLandscape(pdf.GetPageSizePt(i))).ToArray();
+            doc.DefaultPageSettings.Landscape = pageLandscapes[0];
             doc.QueryPageSettings += (s, e) =>
             {
                 if (pos < pageLandscapes.Length) e.PageSettings.Landscape = pageLandscapes[pos];
@@ -366,6 +367,7 @@ public class BatchPrinter
             // half empty.
             int sheetCount = (sequence.Length + n - 1) / n;
             int sheet = 0;
+            doc.DefaultPageSettings.Landscape = gridLandscape;   // CUPS sizes the whole job from the default page
             doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = gridLandscape;
             doc.PrintPage += (s, e) =>
             {
@@ -495,6 +497,7 @@ public class BatchPrinter
         bool painted = false;
         using var img = Image.FromFile(job.FilePath);
         bool landscape = UseLandscape(new SizeF(img.Width, img.Height));
+        doc.DefaultPageSettings.Landscape = landscape;
         doc.QueryPageSettings += (s, e) => e.PageSettings.Landscape = landscape;
         doc.PrintPage += (s, e) =>
         {

@@ -10,6 +10,13 @@ public class PrintTests
         return Docs.Pages(Assert.Single(printed));
     }
 
+    private static bool Landscape(string pdf)
+    {
+        using var f = PdfiumFile.Open(pdf);
+        var size = f.GetPageSizePt(0);
+        return size.Width > size.Height;
+    }
+
     [Fact]
     public void RangeSelectsPages()
     {
@@ -27,8 +34,12 @@ public class PrintTests
         => Assert.Equal(2, PrintedPages(new PrintOptions { PagesPerSheet = 4 }, Docs.Job(Docs.Pdf("five.pdf", 5))));
 
     [Fact]
-    public void ImagePrintsOnePage()
-        => Assert.Equal(1, PrintedPages(new PrintOptions(), Docs.Job(Docs.Image("blue.png"))));
+    public void WideImagePrintsOneLandscapePage()
+    {
+        var (r, printed, _) = Docs.Print(new PrintOptions(), Docs.Job(Docs.Image("blue.png")));
+        Assert.Equal(1, r.Ok);
+        Assert.Equal((1, true), (Docs.Pages(printed[0]), Landscape(printed[0])));
+    }
 
     [Fact]
     public void DocxPrintsThroughWorkerAndKeepsConvertedPdf()
@@ -58,6 +69,7 @@ public class PrintTests
         var (r, printed, _) = Docs.Print(new PrintOptions(), first, Docs.Job(Docs.Pdf("four-plain.pdf", 4)));
         Assert.Equal(2, r.Ok);
         Assert.Equal(new[] { 2, 4 }, printed.Select(Docs.Pages));
+        Assert.Equal(new[] { true, false }, printed.Select(Landscape));
     }
 
     [Fact]
