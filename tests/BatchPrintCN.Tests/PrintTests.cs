@@ -73,11 +73,23 @@ public class PrintTests
     }
 
     [Fact]
-    public void UnknownPrinterFailsThatFile()
+    public void UnknownPrinterFailsThatFileAndStopLeavesTheRestUnsent()
     {
-        var (r, _, log) = Docs.Print(new PrintOptions(), "NoSuchPrinter", "com", null, Docs.Job(Docs.Pdf("one.pdf", 1)));
-        Assert.Equal(1, r.Fail);
+        var log = new List<string>();
+        var stages = new List<PrintStage>();
+        var printer = new BatchPrinter("NoSuchPrinter", new PrintOptions(), log.Add, _ => { });
+        printer.Progress = p =>
+        {
+            stages.Add(p.Stage);
+            if (p.Stage == PrintStage.Failed) printer.CancelRequested = true;
+        };
+        var jobs = new[] { "s1.pdf", "s2.pdf", "s3.pdf" }.Select(n => Docs.Job(Docs.Pdf(n, 1))).ToList();
+        var r = printer.Run(jobs);
+        Assert.Equal((0, 1), (r.Ok, r.Fail));
         Assert.Contains(log, l => l.Contains("找不到打印机：NoSuchPrinter"));
+        Assert.Equal(new[] { PrintStage.Started, PrintStage.Failed }, stages);
+        Assert.Equal(jobs.Skip(1), r.Remaining);
+        Assert.Contains("已由用户请求停止，剩余任务不再发送。", log);
     }
 
     [Fact]
