@@ -46,7 +46,7 @@ internal sealed class PdfLayout
         foreach (var row in rows)
         {
             var cells = row.Select(c => Wrap(c, cw - 2 * CellPad, 0f, fontSize)).ToList();
-            float rh = cells.Max(c => c.Sum(l => l.Size * LineFactor)) + 2 * CellPad;
+            float rh = cells.Select(c => c.Sum(l => l.Size * LineFactor)).DefaultIfEmpty(fontSize * LineFactor).Max() + 2 * CellPad;
             if (_y + rh > _pageH - _bottom && _y > _top) NewPage();
             for (int k = 0; k < cells.Count; k++)
                 DrawLines(cells[k], _left + k * cw + CellPad, cw - 2 * CellPad, _y + CellPad, "", false);
