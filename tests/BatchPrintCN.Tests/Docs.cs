@@ -132,15 +132,15 @@ internal static class Docs
 
     /// <summary>Runs the jobs through BatchPrinter, as the start does, and waits for the queue to empty.</summary>
     public static (PrintRunResult Result, List<string> Printed, List<string> Log) Print(PrintOptions opt, params PrintJob[] jobs)
-        => Print(opt, "PDF", "minipdf", null, jobs);
+        => Print(opt, null, jobs);
 
-    public static (PrintRunResult Result, List<string> Printed, List<string> Log) Print(PrintOptions opt, string printer, string engine,
-                                                                                        Func<string, string>? askPassword, params PrintJob[] jobs)
+    public static (PrintRunResult Result, List<string> Printed, List<string> Log) Print(PrintOptions opt, Func<string, string>? askPassword,
+                                                                                        params PrintJob[] jobs)
     {
         AppPaths.Init();
         var before = Directory.GetFiles(PrintedDir).ToHashSet();
         var log = new List<string>();
-        var r = new BatchPrinter(printer, opt, log.Add, _ => { }, askPassword) { ConverterEngine = engine }.Run(jobs);
+        var r = new BatchPrinter("PDF", opt, log.Add, _ => { }, askPassword) { ConverterEngine = "minipdf" }.Run(jobs);
         var deadline = DateTime.Now.AddSeconds(60);
         List<string> printed;
         do

@@ -54,7 +54,7 @@ public class PrintTests
     public void EncryptedPdfAsksForPasswordAndEmptyAnswerCancelsOnlyThatFile()
     {
         var answers = new Queue<string>(new[] { "secret", "" });
-        var (r, printed, log) = Docs.Print(new PrintOptions(), "PDF", "com", _ => answers.Dequeue(),
+        var (r, printed, log) = Docs.Print(new PrintOptions(), _ => answers.Dequeue(),
             Docs.Job(Docs.Encrypted("locked.pdf", "secret")), Docs.Job(Docs.Encrypted("locked2.pdf", "secret")), Docs.Job(Docs.Pdf("after.pdf", 1)));
         Assert.Equal((2, 1), (r.Ok, r.Fail));
         Assert.Contains(log, l => l.Contains("已取消打印加密 PDF：locked2.pdf"));
