@@ -57,11 +57,12 @@ internal sealed class PdfLayout
         }
     }
 
-    /// <summary>Paragraphs drawn from a fixed top-left point on the current page, with no page flow.</summary>
-    public void Box(List<(List<TextRun> Runs, string Align)> paragraphs, float x, float y, float width, float fontSize)
+    /// <summary>Paragraphs drawn from a fixed top-left point on the current page, with no page flow; returns the y below them.</summary>
+    public float Box(List<(List<TextRun> Runs, string Align)> paragraphs, float x, float y, float width, float fontSize)
     {
         foreach (var (runs, align) in paragraphs)
             y = DrawLines(Wrap(runs, width, 0f, fontSize), x, width, y, align, false);
+        return y;
     }
 
     private float DrawLines(List<Line> lines, float left, float width, float y, string align, bool flow)

@@ -37,8 +37,7 @@ internal static class PptxReader
                 float y = xfrm == null ? next : Num(xfrm.Element(A + "off"), "y", 0) / Emu;
                 float width = Num(xfrm?.Element(A + "ext"), "cx", (long)((w - 2 * x) * Emu)) / Emu;
                 var paragraphs = body.Elements(A + "p").Select(p => (Runs(p), Align(p))).ToList();
-                layout.Box(paragraphs, x, y, width, 18f);
-                next = y + paragraphs.Sum(p => (p.Item1.Count > 0 ? p.Item1.Max(r => r.Style.FontSize) : 18f) * 1.2f);
+                next = layout.Box(paragraphs, x, y, width, 18f);
             }
         }
     }
