@@ -108,12 +108,13 @@ internal static class Docs
         return f.PageCount;
     }
 
-    public static bool NotBlank(string pdf, int page)
+    /// <summary>Whether the page has ink between the given fractions of its width.</summary>
+    public static bool NotBlank(string pdf, int page, float from = 0f, float to = 1f)
     {
         using var f = PdfiumFile.Open(pdf);
         using var bmp = f.RenderPage(page, 36);
         for (int y = 0; y < bmp.Height; y++)
-            for (int x = 0; x < bmp.Width; x++)
+            for (int x = (int)(bmp.Width * from); x < (int)(bmp.Width * to); x++)
                 if (bmp.GetPixel(x, y).GetBrightness() < 0.9f) return true;
         return false;
     }

@@ -3,12 +3,14 @@ namespace BatchPrintCN.Tests;
 /// <summary>Printing through BatchPrinter to the PDF queue (cups-pdf), reading back what arrives.</summary>
 public class PrintTests
 {
-    private static int PrintedPages(PrintOptions opt, PrintJob job)
+    private static string PrintedFile(PrintOptions opt, PrintJob job)
     {
         var (r, printed, log) = Docs.Print(opt, job);
         Assert.True(r.Ok == 1, string.Join("\n", log));
-        return Docs.Pages(Assert.Single(printed));
+        return Assert.Single(printed);
     }
+
+    private static int PrintedPages(PrintOptions opt, PrintJob job) => Docs.Pages(PrintedFile(opt, job));
 
     private static bool Landscape(string pdf)
     {
@@ -27,7 +29,12 @@ public class PrintTests
 
     [Fact]
     public void BookletOfEightPagesGivesFourSheets()
-        => Assert.Equal(4, PrintedPages(new PrintOptions { Booklet = true }, Docs.Job(Docs.Pdf("eight.pdf", 8))));
+    {
+        string sheets = PrintedFile(new PrintOptions { Booklet = true }, Docs.Job(Docs.Pdf("eight.pdf", 8)));
+        Assert.Equal(4, Docs.Pages(sheets));
+        // Every sheet, not only the first, shows a page in its left and in its right half.
+        Assert.All(Enumerable.Range(0, 4), i => Assert.True(Docs.NotBlank(sheets, i, 0f, 0.5f) && Docs.NotBlank(sheets, i, 0.5f, 1f), "sheet " + (i + 1)));
+    }
 
     [Fact]
     public void FourPagesPerSheetOnFivePagesGivesTwoSheets()
