@@ -101,11 +101,8 @@ public static class OfficeComPrinter
                     ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BatchPrintCN", "printout")
                     : opt.ConvertOutputDirectory;
                 Directory.CreateDirectory(dir);
-                string ext = Path.GetExtension(job.FilePath ?? "").ToLowerInvariant();
-                bool mpSupports = ext == ".docx" || ext == ".xlsx" || ext == ".pptx";
-                // The engine tag in the file name follows the same rule as ResolveEngine: minipdf
-                // only for the three OOXML extensions.
-                string eng = (string.Equals(engine, "minipdf", StringComparison.OrdinalIgnoreCase) && mpSupports) ? "minipdf" : "com";
+                // The engine tag in the file name is the engine ResolveEngine picked for the conversion.
+                string eng = ResolveEngine(engine, job.FilePath).StartsWith("minipdf") ? "minipdf" : "com";
                 string baseName = Path.GetFileNameWithoutExtension(job.Name);
                 if (string.IsNullOrWhiteSpace(baseName)) baseName = "converted";
                 // UniquePath keeps an existing archive from being overwritten by File.Copy.
@@ -157,15 +154,32 @@ public static class OfficeComPrinter
             // prompt never exits and would otherwise block the batch.
             if (!p.WaitForExit(TimeoutMs))
             {
+                DateTime since = p.StartTime;
                 try { p.Kill(); } catch { }
+                EndHiddenOffice(kind, since);
+                try { File.Delete(tmp); } catch { }
                 log("转换子进程超时（90 秒），已终止该任务。提示：加密的 Office 文档无法自动转换，请先在 Office/WPS 中解锁后另存，再打印。");
                 return null;
             }
             log("转换子进程退出码：" + p.ExitCode);
             // The exit code is only logged; success is judged by a non-empty output file.
-            return File.Exists(tmp) && new FileInfo(tmp).Length > 0 ? tmp : null;
+            if (File.Exists(tmp) && new FileInfo(tmp).Length > 0) return tmp;
+            try { File.Delete(tmp); } catch { }
+            return null;
         }
         catch (Exception ex) { log("启动转换子进程异常：" + ex.Message); return null; }
+    }
+
+    /// <summary>
+    /// COM starts Office/WPS outside the worker's process tree, so killing the worker leaves it running;
+    /// this ends the hidden instances of the kind (the names OfficeExport waits on) started since the worker.
+    /// </summary>
+    private static void EndHiddenOffice(string kind, DateTime since)
+    {
+        string[] names = kind == "excel" ? new[] { "et", "EXCEL" } : kind == "ppt" ? new[] { "wpp", "POWERPNT" } : new[] { "wps", "WINWORD" };
+        foreach (string name in names)
+            foreach (var o in System.Diagnostics.Process.GetProcessesByName(name))
+                using (o) { try { if (o.StartTime >= since && o.MainWindowHandle == IntPtr.Zero) o.Kill(); } catch { } }
     }
 
     private static bool Cancelled(Func<bool>? isCancelled, BatchPrinter.LogHandler log)
