@@ -43,9 +43,8 @@ public class PrintTests
     [Fact]
     public void WideImagePrintsOneLandscapePage()
     {
-        var (r, printed, _) = Docs.Print(new PrintOptions(), Docs.Job(Docs.Image("blue.png")));
-        Assert.Equal(1, r.Ok);
-        Assert.Equal((1, true), (Docs.Pages(printed[0]), Landscape(printed[0])));
+        string printed = PrintedFile(new PrintOptions(), Docs.Job(Docs.Image("blue.png")));
+        Assert.Equal((1, true), (Docs.Pages(printed), Landscape(printed)));
     }
 
     [Fact]
