@@ -174,7 +174,7 @@ public class BatchPrinter
     {
         if (OfficeComPrinter.CanHandle(job))
         {
-            var (viaCom, comPages) = OfficeComPrinter.TryPrint(job, _printer!, E, () => CancelRequested, _log, ConverterEngine);
+            var (viaCom, comPages) = OfficeComPrinter.TryPrint(job, _printer, E, () => CancelRequested, _log, ConverterEngine);
             if (viaCom)
             {
                 string engineName = ActualEngine(job);
@@ -313,12 +313,10 @@ public class BatchPrinter
 
     private int PrintPdfFile(string file, PrintJob job)
     {
-        int pages = 0;
         using var pdf = OpenPdfWithPassword(file);
-        int total = pdf.PageCount;
         // The record holds the document's full page count, not the number of pages actually
         // printed after range or parity filtering.
-        pages = total;
+        int total = pdf.PageCount;
         var sequence = PrintPlan.PageSequence(total, job.RangeText, job.PageIndexes, E);
         if (sequence.Length == 0) throw new Exception($"页码范围无效：{job.RangeText}");
         bool booklet = E.Booklet;
@@ -402,7 +400,7 @@ public class BatchPrinter
             };
         }
         doc.Print();
-        return pages;
+        return total;
     }
 
     private Rectangle ApplyScale(Rectangle r)

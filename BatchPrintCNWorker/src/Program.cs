@@ -37,12 +37,12 @@ internal static class Program
             // still goes to Office or WPS.
             if (useMiniPdf && MiniPdfConvert.CanHandle(input))
             {
-                err = MiniPdfConvert.Export(input, output!);
+                err = MiniPdfConvert.Export(input, output);
             }
             else
             {
                 if (useMiniPdf) FileLogger.Write("引擎：COM(回退)——MiniPdf 不支持 " + ext + " 老格式，回退本机 Office/WPS。");
-                err = OfficeExport.Export(input, output!, kind);
+                err = OfficeExport.Export(input, output, kind);
             }
             if (err != null)
             {
